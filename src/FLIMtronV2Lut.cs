@@ -1,0 +1,38 @@
+using MelonLoader;
+using UnityEngine;
+using BoneLib;
+using BoneLib.BoneMenu;
+using BoneLib.Notifications;
+using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.Rendering.Universal.Internal;
+
+namespace CineLab
+{
+    #region Enums
+    /// <summary>
+    /// Player-selectable color-grading look; Original keeps the game's own grading, the others
+    /// apply a named look.
+    /// </summary>
+    public enum FilterChoice
+    {
+        Original,
+        Cinematic,
+        Vintage,
+        ColdSteel,
+        Noir,
+        GoldenHour
+    }
+    /// <summary>
+    /// Tone-mapping mode chosen separately from the look.
+    /// </summary>
+    public enum TonemapChoice
+    {
+        GameDefault,
+        Neutral,
+        ACES
+    }
+    #endregion
+}
