@@ -7,6 +7,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
+[assembly: MelonInfo(typeof(CineLab.CineLabMod), "CineLab", "1.0.0", "CineLab")]
+
 namespace CineLab
 {
     public sealed class CineLabMod : MelonMod
@@ -371,7 +373,7 @@ namespace CineLab
             // Tonemap values outside 0..2 are clamped to the nearest valid choice.
             TonemapChoice tmc = (TonemapChoice)Mathf.Clamp(Tonemap.Value, 0, 2);
             // Choice 0 deactivates the component so the game's own tonemapping mode applies.
-            tonemap.active = tmc != TonemapChoice.Off;
+            tonemap.active = tmc != TonemapChoice.GameDefault;
             if (tonemap.active)
                 tonemap.mode.Override(tmc == TonemapChoice.ACES ? TonemappingMode.ACES : TonemappingMode.Neutral);
 

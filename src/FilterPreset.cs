@@ -8,7 +8,7 @@ namespace CineLab;
 /// </summary>
 public sealed class FilterPreset
 {
-    public FilterPreset(string n, Color t, Color s, Color h, float b, float sat, float c)
+    public FilterPreset(string n, Color t, Color s, Color h, float c, float sat, float b)
     {
         Name = n; Tint = t; Shadows = s; Highlights = h;
         Balance = b; Saturation = sat; Contrast = c;
