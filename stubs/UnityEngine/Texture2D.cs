@@ -8,8 +8,8 @@ using StbImageSharp;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public sealed class Texture2D : Object
     {
@@ -27,11 +27,8 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; }
 
-        public void LoadRawTextureData(byte[] data)
-        {
-            if (data.Length != pixels.Length) throw new ArgumentException("LoadRawTextureData: not enough data provided");
-            pixels = (byte[])data.Clone();
-        }
+        /// <summary>Takes the RGBA32 bytes, bottom row first.</summary>
+        public void LoadRawTextureData(byte[] data) => pixels = data;
 
         /// <summary>Uploads to the GPU in Unity; nothing to do here.</summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
