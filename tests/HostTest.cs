@@ -87,13 +87,15 @@ namespace CineLab.Tests
 
         protected void Step(int presses, params string[] path)
         {
-            for (int i = 0; i < Math.Abs(presses); i++) Element<FloatElement>(path).Step(Math.Sign(presses));
+            FloatElement element = Element<FloatElement>(path);
+            for (int i = 0; i < Math.Abs(presses); i++) element.Step(Math.Sign(presses));
             Host.Frame();
         }
 
         protected void Cycle(int presses, params string[] path)
         {
-            for (int i = 0; i < presses; i++) Element<EnumElement>(path).Cycle(1);
+            EnumElement element = Element<EnumElement>(path);
+            for (int i = 0; i < presses; i++) element.Cycle(1);
             Host.Frame();
         }
 
