@@ -136,15 +136,3 @@ namespace BoneLib.BoneMenu
         }
     }
 }
-
-namespace BoneLib.Notifications
-{
-    // BoneLib's notifications: src/ names the namespace but calls nothing in it.
-    internal static class Unused { }
-}
-
-namespace BoneLib
-{
-    // BoneLib's root namespace: src/ names it but calls nothing in it.
-    internal static class Unused { }
-}

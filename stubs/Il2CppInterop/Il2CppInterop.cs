@@ -10,15 +10,3 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public static implicit operator Il2CppStructArray<T>(T[] items) => new(items);
     }
 }
-
-namespace Il2CppInterop.Runtime
-{
-    // src/ names this namespace but calls nothing in it.
-    internal static class Unused { }
-}
-
-namespace Il2CppInterop.Runtime.Injection
-{
-    // src/ names this namespace but calls nothing in it.
-    internal static class Unused { }
-}

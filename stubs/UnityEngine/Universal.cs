@@ -84,9 +84,3 @@ namespace UnityEngine.Rendering.Universal
         public VolumeParameter<float> intensity = new(), response = new();
     }
 }
-
-namespace UnityEngine.Rendering.Universal.Internal
-{
-    // URP's internal passes: src/ names the namespace but calls nothing in it.
-    internal static class Unused { }
-}

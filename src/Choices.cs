@@ -1,14 +1,3 @@
-using MelonLoader;
-using UnityEngine;
-using BoneLib;
-using BoneLib.BoneMenu;
-using BoneLib.Notifications;
-using Il2CppInterop.Runtime.Injection;
-using Il2CppInterop.Runtime;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
-using UnityEngine.Rendering.Universal.Internal;
-
 namespace CineLab
 {
     #region Enums
