@@ -8,10 +8,10 @@ namespace CineLab;
 /// </summary>
 public sealed class FilterPreset
 {
-    public FilterPreset(string n, Color t, Color s, Color h, float c, float sat, float b)
+    public FilterPreset(string name, Color tint, Color shadows, Color highlights, float contrast, float saturation, float balance)
     {
-        Name = n; Tint = t; Shadows = s; Highlights = h;
-        Balance = b; Saturation = sat; Contrast = c;
+        Name = name; Tint = tint; Shadows = shadows; Highlights = highlights;
+        Balance = balance; Saturation = saturation; Contrast = contrast;
     }
 
     public string Name;
