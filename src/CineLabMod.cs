@@ -59,7 +59,7 @@ namespace CineLab
         bool lutRestorePending = true;
 
         private static readonly Color White = Color.white;
-        private static readonly Color Grey = new Color(0.5f, 0.5f, 0.5f, 1f);
+        private static readonly Color Grey = Color.gray;
 
         // filter presets: id, color filter, shadow tint, highlight tint, contrast, saturation, split balance
         private static readonly FilterPreset[] Presets = new[]
@@ -75,7 +75,7 @@ namespace CineLab
         private static readonly Color ActionBlue = new Color(0.25f, 0.45f, 1f);
         private static readonly Color ActionPurple = new Color(0.7f, 0.35f, 0.95f);
         private static readonly Color EnhancedGold = new Color(1f, 0.82f, 0.2f);
-        private static readonly Color EnhancedBlack = new Color(0f, 0f, 0f);
+        private static readonly Color EnhancedBlack = Color.black;
 
         public override void OnInitializeMelon()
         {

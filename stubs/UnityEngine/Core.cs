@@ -20,6 +20,7 @@ namespace UnityEngine
         public static Color magenta => new(1f, 0f, 1f);
         public static Color yellow => new(1f, 0.92156863f, 0.015686275f);
         public static Color gray => new(0.5f, 0.5f, 0.5f);
+        public static Color black => new(0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
             => new(Mathf.Lerp(a.r, b.r, t), Mathf.Lerp(a.g, b.g, t), Mathf.Lerp(a.b, b.b, t), Mathf.Lerp(a.a, b.a, t));
