@@ -444,7 +444,6 @@ namespace CineLab
         }
 
         private const string ActionLut = "Cinelabscreenshot.cube";
-        private const bool UseGradientLabel = true;
 
         private void ResetSettings()
         {
@@ -550,10 +549,8 @@ namespace CineLab
                 lutPage.RemoveAll();
                 lutPage.CreateFunction("None (LUT off)", Color.gray, () => SelectLut(null));
                 string[] files = ListLutFiles();
-                foreach (string f in files)
+                foreach (string path in files)
                 {
-                    // Copied into a local so each menu button captures its own path.
-                    string path = f;
                     string label = Path.GetFileName(path);
                     lutPage.CreateFunction(label, Color.white, () => SelectLut(path));
                 }
@@ -726,11 +723,10 @@ namespace CineLab
         {
             n = 0;
             byte[] bytes = File.ReadAllBytes(path);
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> il2Bytes = bytes;
             Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, false, true);
             try
             {
-                if (!ImageConversion.LoadImage(tex, il2Bytes, false))
+                if (!ImageConversion.LoadImage(tex, bytes, false))
                 {
                     MelonLogger.Warning("CineLab: could not decode image: " + Path.GetFileName(path)); return null;
                 }
